@@ -482,8 +482,7 @@ namespace CalveRel
 
         /// <summary>
         /// Sends the low 16 bits of process most significant first: 6 for a one, 5 for a zero, with
-        /// 7 between bits, framed by 1,3,7 before and 3,2,0 after. Failures inside the bit loop are
-        /// not checked.
+        /// 7 between bits, framed by 1,3,7 before and 3,2,0 after. The first failed frame fails it.
         /// </summary>
         public bool SetProcess( int process )
         {
@@ -500,17 +499,18 @@ namespace CalveRel
 
             for( int i = 0; i < 16; i++ )
             {
+                bool bResult;
                 if( (((process << i) & 0x8000) == 0x8000) )
                 {
-                    sendData( 0x06 );
+                    bResult = sendData( 0x06 );
                 }
                 else
                 {
-                    sendData( 0x05 );
+                    bResult = sendData( 0x05 );
                 }
-                if( i < 15 )
+                if( !bResult || ((i < 15) && !sendData( 0x07 )) )
                 {
-                    sendData( 0x07 );
+                    return false;
                 }
             }
             if( !sendData( 0x03, 0x02, 0x00 ) )
@@ -550,12 +550,13 @@ namespace CalveRel
             }
 
             // Faults are comma separated; empty entries are skipped, so "" or "," sends nothing
-            // and succeeds. The first bad entry aborts with the port left open.
+            // and succeeds. The first bad entry aborts and closes the port.
             string[] fault = faults.Split( new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries );
             foreach( var f in fault )
             {
                 if( !sendFault( f ) )
                 {
+                    safeClose();
                     return false;
                 }
             }

@@ -41,6 +41,14 @@ namespace CalveRel.Tests
             {
                 Assert.Equal( "61", Value( Run( Ports, new Dictionary<int, int>(), "<command address=\"5\" action=\"setprocess\" process=\"40961\"/>", "5050" ), "response" ) );
                 units.WaitFor( "5050@5: process 40961" );
+
+                // A unit that stops answering amid the bits fails the command without an exception.
+                CommandProcessor processor = new CommandProcessor( Ports, new Dictionary<int, int>(), "<document><commands type=\"5050\"><command address=\"5\" action=\"setprocess\" process=\"40961\"/></commands></document>" );
+                using( units.Hang( 4000 ) )
+                {
+                    Assert.False( processor.Process( XDocument.Parse( "<document><response>60</response></document>" ) ) );
+                }
+                Assert.Equal( "Checking 3\n", processor.ErrorText );
             }
         }
 

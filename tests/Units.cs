@@ -73,6 +73,14 @@ namespace CalveRel.Tests
         }
 
         /// <summary>
+        /// Stops the units after delay milliseconds, as a unit that hangs: they answer no more.
+        /// </summary>
+        public Timer Hang( int delay )
+        {
+            return new Timer( state => Process.Start( "kill", "-STOP " + Devices.Id ).WaitForExit(), null, delay, Timeout.Infinite );
+        }
+
+        /// <summary>
         /// Runs one request as TrainerService does.
         /// </summary>
         public static XDocument Run( List<int> ports, Dictionary<int, int> map, string commands, string type = "130E" )
