@@ -43,7 +43,7 @@ namespace CalveRel.Tests
                 units.WaitFor( "5050@5: process 40961" );
 
                 // A unit that stops answering amid the bits fails the command without an exception.
-                CommandProcessor processor = new CommandProcessor( Ports, new Dictionary<int, int>(), "<document><commands type=\"5050\"><command address=\"5\" action=\"setprocess\" process=\"40961\"/></commands></document>" );
+                CommandProcessor processor = Request( Ports, new Dictionary<int, int>(), "<command address=\"5\" action=\"setprocess\" process=\"40961\"/>", "5050" );
                 using( units.Hang( 4000 ) )
                 {
                     Assert.False( processor.Process( XDocument.Parse( "<document><response>60</response></document>" ) ) );

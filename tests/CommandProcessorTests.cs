@@ -34,8 +34,7 @@ namespace CalveRel.Tests
                 {
                     Dictionary<int, int> map = new Dictionary<int, int>();
                     XDocument reply = XDocument.Parse( "<document><response>60</response></document>" );
-                    CommandProcessor processor = new CommandProcessor( new List<int> { 3, 4 }, map,
-                        "<document><commands type=\"" + type + "\"><command address=\"8\" action=\"checkcomm\"/></commands></document>" );
+                    CommandProcessor processor = Request( new List<int> { 3, 4 }, map, "<command address=\"8\" action=\"checkcomm\"/>", type );
 
                     Assert.False( processor.Process( reply ) );
                     Assert.Equal( "60", Value( reply, "response" ) );

@@ -81,12 +81,20 @@ namespace CalveRel.Tests
         }
 
         /// <summary>
+        /// The CommandProcessor of one request of these commands.
+        /// </summary>
+        public static CommandProcessor Request( List<int> ports, Dictionary<int, int> map, string commands, string type = "130E" )
+        {
+            return new CommandProcessor( ports, map, "<document><commands type=\"" + type + "\">" + commands + "</commands></document>" );
+        }
+
+        /// <summary>
         /// Runs one request as TrainerService does.
         /// </summary>
         public static XDocument Run( List<int> ports, Dictionary<int, int> map, string commands, string type = "130E" )
         {
             XDocument reply = XDocument.Parse( "<document><response>60</response></document>" );
-            new CommandProcessor( ports, map, "<document><commands type=\"" + type + "\">" + commands + "</commands></document>" ).Process( reply );
+            Request( ports, map, commands, type ).Process( reply );
             return reply;
         }
 
