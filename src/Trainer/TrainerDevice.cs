@@ -48,7 +48,7 @@ namespace CalveRel.Trainer {
             }
         }
 
-        public TrainerDevice() : base()
+        public TrainerDevice()
         {
             HidHandle = Win32Usb.InvalidHandleValue;
             HidStream = null;
@@ -56,10 +56,9 @@ namespace CalveRel.Trainer {
 
         public bool SetAddress(int address)
         {
-            bool bSuccess = false;
             byte[] rxData = new byte[32];
 
-            bSuccess = SendBytes(0, 3, 0x41, 0xFF, (byte)address, 2, rxData);
+            bool bSuccess = SendBytes(0, 3, 0x41, 0xFF, (byte)address, 2, rxData);
 
             // Success needs the first reply byte to echo the new address. The send casts it to
             // byte, so 300 goes out as 44, and this comparison against 300 then fails.
@@ -71,7 +70,6 @@ namespace CalveRel.Trainer {
 
         public bool AddressTrainerDevice(int model, int address)
         {
-            bool bRet = false;
             Int32 idVendor = 0x0E64;
             Int32 idProduct = model;
 
@@ -125,7 +123,7 @@ namespace CalveRel.Trainer {
                 Win32Usb.SetupDiDestroyDeviceInfoList(hInfoSet);
             }
 
-            return bRet;
+            return false;
         }
 
 
@@ -151,7 +149,6 @@ namespace CalveRel.Trainer {
             Guid oGuid;
             Win32Usb.HidD_GetHidGuid(out oGuid);
             IntPtr hInfoSet = Win32Usb.SetupDiGetClassDevs(ref oGuid, null, IntPtr.Zero, (Win32Usb.DIGCF.PRESENT | Win32Usb.DIGCF.INTERFACEDEVICE));
-            int lastError = Marshal.GetLastWin32Error();
 
             try
             {
@@ -161,7 +158,6 @@ namespace CalveRel.Trainer {
                 for (int index = 0; index < 1000; index++)
                 {
                     bool enumResult = Win32Usb.SetupDiEnumDeviceInterfaces(hInfoSet, 0, ref oGuid, (uint)index, ref oInterface);
-                    lastError = Marshal.GetLastWin32Error();
                     if (!enumResult)
                         break;
 
@@ -188,9 +184,8 @@ namespace CalveRel.Trainer {
                     }
                 }
             }
-            catch (Exception e)
+            catch (Exception)
             {
-                String errorMessage = e.Message;
             }
             finally
             {
