@@ -103,8 +103,6 @@ namespace CalveRel
         /// </summary>
         private bool safeOpen()
         {
-            bool bResult = true;
-
             try
             {
                 if( !SerialDevice.IsOpen )
@@ -117,7 +115,7 @@ namespace CalveRel
                 return false;
             }
 
-            return bResult;
+            return true;
         }
 
         private void safeClose()
@@ -302,7 +300,7 @@ namespace CalveRel
 
 
             byte num = (byte)(fault[1] - '0');
-            if( (fault.Length == 3) )
+            if( fault.Length == 3 )
             {
                 num *= 10;
                 num += (byte)(fault[2] - '0');
@@ -500,7 +498,7 @@ namespace CalveRel
             for( int i = 0; i < 16; i++ )
             {
                 bool bResult;
-                if( (((process << i) & 0x8000) == 0x8000) )
+                if( ((process << i) & 0x8000) == 0x8000 )
                 {
                     bResult = sendData( 0x06 );
                 }
