@@ -245,9 +245,9 @@ namespace CalveRel
                             bool dc1 = findParameter( command, "DC1" );
                             bool ac2 = findParameter( command, "AC2" );
                             bool dc2 = findParameter( command, "DC2" );
-                            bool spu3 = findParameter( command, "SP3" );
+                            bool sp3 = findParameter( command, "SP3" );
                             bool dc3 = findParameter( command, "DC3" );
-                            if( !trainer.SetSwitches( ac1, dc1, ac2, dc2, spu3, dc3 ) )
+                            if( !trainer.SetSwitches( ac1, dc1, ac2, dc2, sp3, dc3 ) )
                             {
                                 return false;
                             }
@@ -464,7 +464,7 @@ namespace CalveRel
         {
             foreach( var a in command.Attributes() )
             {
-                if( a.Name.LocalName.ToLower() == (param.ToLower()) )
+                if( a.Name.LocalName.ToLower() == param.ToLower() )
                 {
                     return true;
                 }
